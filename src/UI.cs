@@ -101,6 +101,16 @@ namespace PowerpointTimeroverlay
             return g;
         }
 
+        /// <summary>Runs update now and twice a second while the form is open.</summary>
+        public static void Follow(Form f, Action update)
+        {
+            var t = new Timer { Interval = 500 };
+            t.Tick += (s, e) => { try { update(); } catch (Exception) { } };
+            f.FormClosed += (s, e) => t.Dispose();
+            update();
+            t.Start();
+        }
+
         public static void Setup(Form f, string title, Control content)
         {
             f.Text = L10n.T(title);

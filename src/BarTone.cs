@@ -1,0 +1,4 @@
+namespace PowerpointTimeroverlay
+{
+    internal enum BarTone { Safe, Warning, Danger }
+}

@@ -1,0 +1,4 @@
+namespace PowerpointTimeroverlay
+{
+    internal enum Tone { Idle, Stopped, Running, Paused, Over, Demo }
+}
