@@ -20,7 +20,7 @@ namespace PowerpointTimeroverlay
                         bool complete = room.Text.Trim().Length > 0 && key.Text.Trim().Length > 0;
                         hint.Text = complete ? string.Empty : L10n.T("Bitte Raum-ID und API-Schlüssel eingeben.");
                         if (!complete) return;
-                        client.Server = server.Text.Trim();
+                        client.Server = server.Text.Trim().Length > 0 ? server.Text.Trim() : StagetimerClient.CloudServer;
                         client.RoomID = room.Text.Trim();
                         client.ApiKey = key.Text.Trim();
                         client.Connect();
