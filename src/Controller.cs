@@ -318,7 +318,7 @@ namespace PowerpointTimeroverlay
                 if (ms.HasValue && t.DurationMs.HasValue)
                     Bar(d, ms.Value, (double)t.DurationMs, Math.Min(120000, (double)t.DurationMs * 0.2), Math.Min(60000, (double)t.DurationMs * 0.1));
             }
-            else if (Ontime.Enabled)
+            else if (Source != "internal" && Ontime.Enabled)
             {
                 OntimeClient t = Ontime;
                 d.Caption = !t.Connected ? t.Status : t.EventTitle.Length == 0 ? "Ontime" : t.EventTitle;
@@ -365,7 +365,7 @@ namespace PowerpointTimeroverlay
             get
             {
                 if (Source == "stagetimer" && Stagetimer.Enabled) return "Stagetimer – " + Stagetimer.Status;
-                if (Ontime.Enabled) return "Ontime – " + Ontime.Status;
+                if (Source != "internal" && Ontime.Enabled) return "Ontime – " + Ontime.Status;
                 return Ontime.Scanning
                     ? L10n.T("Interner Timer – suche Ontime und Stagetimer …")
                     : L10n.T("Interner Timer (Vortragszeit, startet mit dem ersten Klick)");
@@ -377,7 +377,7 @@ namespace PowerpointTimeroverlay
             get
             {
                 if (Source == "stagetimer" && Stagetimer.Enabled) return Stagetimer.Connected;
-                if (Ontime.Enabled) return Ontime.Connected;
+                if (Source != "internal" && Ontime.Enabled) return Ontime.Connected;
                 return true;
             }
         }

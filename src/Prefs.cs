@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace PowerpointTimeroverlay
 {
-    /// <summary>Per-user key=value settings in the application data folder; pollers use them too.</summary>
+    /// <summary>Per-user key=value settings in the application data folder.</summary>
     internal static class Prefs
     {
         private static readonly string file = Path.Combine(

@@ -2,7 +2,7 @@ using System;
 
 namespace PowerpointTimeroverlay
 {
-    /// <summary>A Stagetimer desktop app found in the network; ApiV1 says whether it serves API v1.</summary>
+    /// <summary>A Stagetimer desktop app found in the network.</summary>
     internal class StagetimerDesktop
     {
         public const int Port = 1000;

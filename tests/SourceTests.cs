@@ -106,6 +106,7 @@ public class SourceTests
                 c.Ontime.Connect(new OntimeServer { Address = "127.0.0.15" });
                 Assert.True(Host.Until(() => c.Ontime.Connected && !c.Stagetimer.Enabled));
                 c.UseInternalTimer();
+                Prefs.Set("ontimeEnabled", true);
                 Assert.StartsWith("Interner Timer", c.SourceLine);
             }
         }
