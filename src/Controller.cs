@@ -48,7 +48,7 @@ namespace PowerpointTimeroverlay
             Overlay = new OverlayForm();
             // Reading Handle forces the window handle to be created now, so BeginInvoke on the
             // overlay works from other threads before it is ever shown.
-            IntPtr h = Overlay.Handle;
+            _ = Overlay.Handle;
 
             // Installing a WinForms context on the host thread lets callbacks posted from async
             // code return to this thread.
@@ -470,7 +470,7 @@ namespace PowerpointTimeroverlay
                 MessageBox.Show(L10n.T(
                     "Die Stagetimer-Desktop-App auf %@ unterstützt die API v1 noch nicht. Bitte Stagetimer aktualisieren.", d.Address),
                     L10n.T("Stagetimer-App zu alt"),
-                    MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1,
+                    MessageBoxButtons.OK, MessageBoxIcon.Information, MessageBoxDefaultButton.Button1,
                     MessageBoxOptions.DefaultDesktopOnly);
                 return;
             }
